@@ -32,9 +32,9 @@ namespace GALLANIX.ApiTemplateMapper
                 var output = JsonConvert.DeserializeObject<List<Definition>>(Encoding.UTF8.GetString(content, 0, content.Length));
                 foreach (var map in output)
                 {
-                    // RequestAPI is "METHOD /path"; "$" anchors the end, for example "/a/{id}$"
-                    // becomes "/a/(?<id>[^\/]+)$".
-                    var useReqApi = new string((map.RequestAPI.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)[1] + '$'));
+                    // RequestAPI is "METHOD /path"; "^" and "$" anchor both ends, for example
+                    // "^/a/{id}$" becomes "^/a/(?<id>[^\/]+)$".
+                    var useReqApi = new string(('^' + map.RequestAPI.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)[1] + '$'));
                     string param_exp = @"(\{[^\/]+\})";
                     List<string> InPathParams = new List<string>();
                     foreach (Match m in Regex.Matches(useReqApi, param_exp, RegexOptions.Multiline))

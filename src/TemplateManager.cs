@@ -126,7 +126,7 @@ namespace GALLANIX.ApiTemplateMapper
                         // "grp.name" looks up template "name" in file "grp"; a bare "name" looks
                         // in the default file.
                         templateDict.TryGetValue(reqSrc.Length > 1 ? reqSrc[0] : defaultMapFilePath, out var templateGroup);
-                        templateGroup.TryGetValue(reqSrc.Length > 1 ? reqSrc[1] : reqSrc[0], out reqTemplate);
+                        templateGroup?.TryGetValue(reqSrc.Length > 1 ? reqSrc[1] : reqSrc[0], out reqTemplate);
                     }
                     var respSrc = stage.RespTemplate?.Split(".");
                     string respTemplate = "";
@@ -134,7 +134,7 @@ namespace GALLANIX.ApiTemplateMapper
                     {
                         Logger.Write(Severity.Info, "Response Template source is provided as :" + string.Join(",", respSrc), "GetTemplateInfo");
                         templateDict.TryGetValue(respSrc.Length > 1 ? respSrc[0] : defaultMapFilePath, out var templateGroup);
-                        templateGroup.TryGetValue(respSrc.Length > 1 ? respSrc[1] : respSrc[0], out respTemplate);
+                        templateGroup?.TryGetValue(respSrc.Length > 1 ? respSrc[1] : respSrc[0], out respTemplate);
                     }
                     // A rule maps a JSONPath expression to the stage ids it gates; a stage with no
                     // rule always runs.

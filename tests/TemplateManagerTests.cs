@@ -90,6 +90,7 @@ namespace GALLANIX.ApiTemplateMapper.Tests
             Assert.Equal("default,one,two", Names(stages));
             Assert.Equal("/in/7/9", stages[0].GetOutPath());
             Assert.Null(Get("GET", "/users/7/orders/9/more"));
+            Assert.Null(Get("GET", "/x/users/7/orders/9"));
             Assert.Null(Get("DELETE", "/users/7/orders/9"));
         }
 
