@@ -17,18 +17,15 @@ namespace GALLANIX.ApiTemplateMapper
             OUTSIDETAG,
             INSIDETAG
         }
-        /// <summary>
-        /// The argument is a file path, not file content.
-        /// </summary>
-        public static IDictionary<string, string> ParseFile(string fileContent)
+        public static IDictionary<string, string> ParseFile(string filePath)
         {
             try
             {
-                if (new FileInfo(fileContent).Length == 0)
+                if (new FileInfo(filePath).Length == 0)
                 {
-                    throw new HandlerException(HandlerError.MALFORMED_RESPONSE_PAYLOAD, -1, "Template File '" + fileContent + "' is Empty", null, nameof(ParseFile));
+                    throw new HandlerException(HandlerError.MALFORMED_RESPONSE_PAYLOAD, -1, "Template File '" + filePath + "' is Empty", null, nameof(ParseFile));
                 }
-                List<string> readText = new List<string>(File.ReadAllLines(fileContent, Encoding.UTF8));
+                List<string> readText = new List<string>(File.ReadAllLines(filePath, Encoding.UTF8));
                 IDictionary<string, string> output = new Dictionary<string, string>();
                 var lineEnumerator = readText.GetEnumerator();
                 var currentState = CurrentState.OUTSIDETAG;
@@ -69,7 +66,7 @@ namespace GALLANIX.ApiTemplateMapper
             }
             catch (Exception ex)
             {
-                throw new HandlerException(HandlerError.MALFORMED_RESPONSE_PAYLOAD, 1, "Template File Parsing failed for filePath " + fileContent + " with following exception " + ex.Message,
+                throw new HandlerException(HandlerError.MALFORMED_RESPONSE_PAYLOAD, 1, "Template File Parsing failed for filePath " + filePath + " with following exception " + ex.Message,
                               null, nameof(ParseFile));
             }
         }
