@@ -21,7 +21,7 @@ namespace GALLANIX.ApiTemplateMapper
         /// <summary>
         /// Template group used when a stage template reference has no "group." prefix.
         /// </summary>
-        private static string defaultMapFilePath = "default";
+        private static string defaultTemplateGroup = "default";
         static List<Definition> maps = new List<Definition>();
         static IDictionary<string, IDictionary<string, string>> templateDict = new Dictionary<string, IDictionary<string, string>>();
         /// <summary>
@@ -125,7 +125,7 @@ namespace GALLANIX.ApiTemplateMapper
                         Logger.Write(Severity.Info, "Request Template source is provided as :" + string.Join(",", reqSrc), "GetTemplateInfo");
                         // "grp.name" looks up template "name" in file "grp"; a bare "name" looks
                         // in the default file.
-                        templateDict.TryGetValue(reqSrc.Length > 1 ? reqSrc[0] : defaultMapFilePath, out var templateGroup);
+                        templateDict.TryGetValue(reqSrc.Length > 1 ? reqSrc[0] : defaultTemplateGroup, out var templateGroup);
                         templateGroup?.TryGetValue(reqSrc.Length > 1 ? reqSrc[1] : reqSrc[0], out reqTemplate);
                     }
                     var respSrc = stage.RespTemplate?.Split(".");
@@ -133,7 +133,7 @@ namespace GALLANIX.ApiTemplateMapper
                     if (respSrc != null)
                     {
                         Logger.Write(Severity.Info, "Response Template source is provided as :" + string.Join(",", respSrc), "GetTemplateInfo");
-                        templateDict.TryGetValue(respSrc.Length > 1 ? respSrc[0] : defaultMapFilePath, out var templateGroup);
+                        templateDict.TryGetValue(respSrc.Length > 1 ? respSrc[0] : defaultTemplateGroup, out var templateGroup);
                         templateGroup?.TryGetValue(respSrc.Length > 1 ? respSrc[1] : respSrc[0], out respTemplate);
                     }
                     // A rule maps a JSONPath expression to the stage ids it gates; a stage with no
