@@ -25,9 +25,9 @@ namespace GALLANIX.ApiTemplateMapper
                     jsonInput.Add(kvp.Key, kvp.Value);
                 }
             }
-            var den = Hash.FromDictionary(jsonInput);
+            var hash = Hash.FromDictionary(jsonInput);
             var template = Template.Parse(templateSrc);
-            return template.Render(den);
+            return template.Render(hash);
         }
     }
 }
