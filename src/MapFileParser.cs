@@ -34,20 +34,20 @@ namespace GALLANIX.ApiTemplateMapper
                 {
                     // RequestAPI is "METHOD /path"; "^" and "$" anchor both ends, for example
                     // "^/a/{id}$" becomes "^/a/(?<id>[^\/]+)$".
-                    var useReqApi = new string(('^' + map.RequestAPI.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)[1] + '$'));
+                    var useReqApi = '^' + map.RequestAPI.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)[1] + '$';
                     string param_exp = @"(\{[^\/]+\})";
-                    List<string> InPathParams = new List<string>();
+                    List<string> inPathParams = new List<string>();
                     foreach (Match m in Regex.Matches(useReqApi, param_exp, RegexOptions.Multiline))
                     {
-                        var param = m.Value.Substring(1, (m.Value.Length - 2));
-                        InPathParams.Add(param);
+                        var param = m.Value.Substring(1, m.Value.Length - 2);
+                        inPathParams.Add(param);
                         useReqApi = useReqApi.Replace("{" + param + "}", "(?<" + param + ">[^\\/]+)");
                     }
-                    map.InPathParams = InPathParams;
+                    map.InPathParams = inPathParams;
                     map.InPathRegex = new Regex(useReqApi, RegexOptions.IgnoreCase);
 
                     // Iterate over all the PipeOutputTo stages to parse the InternalAPI value for both path and qrystr
-                    var nPipe = new Stage() {
+                    var defaultStage = new Stage() {
                         Id = "default",
                         InternalAPI = map.InternalAPI,
                         ReqTemplate = map.ReqTemplate,
@@ -59,21 +59,21 @@ namespace GALLANIX.ApiTemplateMapper
                     {
                         // The top-level API is always stage 0, with Id "default", ahead of any
                         // configured stages.
-                        map.PipeOutputTo.Insert(0, nPipe);
+                        map.PipeOutputTo.Insert(0, defaultStage);
                     }
                     else
                     {
                         map.PipeOutputTo = new List<Stage>() {
-                            nPipe
+                            defaultStage
                         };
                     }
                     for (int index = 0; index < map.PipeOutputTo.Count(); index++)
                     {
                         var stage = map.PipeOutputTo[index];
-                        var splitAPI = (stage.InternalAPI).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                        var splitAPI = stage.InternalAPI.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         var path = splitAPI[1];
                         var outHttpMethod = splitAPI[0];
-                        TemplateInfo.PathAndQueryParams tmp = new TemplateInfo.PathAndQueryParams
+                        TemplateInfo.PathAndQueryParams pathAndQuery = new TemplateInfo.PathAndQueryParams
                         {
                             Path = path.Replace("{", "{{").Replace("}", "}}"),
                             QueryParams = (stage.InternalParamMap == null) ? new Dictionary<string, string>() : new Dictionary<string, string>(
@@ -87,7 +87,7 @@ namespace GALLANIX.ApiTemplateMapper
                                 return KeyValuePair.Create(kvp.Key, kvp.Value ?? "");
                             }))
                         };
-                        stage.OutApiPathAndQueryTemplate = JsonConvert.SerializeObject(tmp);
+                        stage.OutApiPathAndQueryTemplate = JsonConvert.SerializeObject(pathAndQuery);
 
                         // Determining is the api can be exec in parallel mode, need to scan all templates
                         if (outHttpMethod.Equals("GET", StringComparison.InvariantCultureIgnoreCase))
